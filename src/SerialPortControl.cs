@@ -1,0 +1,55 @@
+using System;
+using System.Net.Sockets;
+using System.Windows;
+
+namespace NORBEFEN
+{
+    public class SerialPortControl
+    {
+        SerialPortBase serialPortBase = new SerialPortBase();
+        /// <summary>
+        /// Refills the port list and keeps the previous choice if a port with the same showName is
+        /// still present; otherwise the first entry is selected.
+        /// </summary>
+        public void searchAvailableSerialPort()
+        {
+            SerialPortModel index = null;
+            if(MainWindow._this.ComboBoxSerialPort.SelectedItem!=null)
+            {
+                index = MainWindow._this.ComboBoxSerialPort.SelectedItem as SerialPortModel;
+            }
+            var ArrayPort = uitl.MulGetCOM();
+            MainWindow._this.ComboBoxSerialPort.Items.Clear();
+            bool haveSel = false;
+            foreach (var str in ArrayPort)
+            {
+                MainWindow._this.ComboBoxSerialPort.Items.Add(str);
+                if(index!=null && str.showName.Equals(index.showName))
+                {
+                    MainWindow._this.ComboBoxSerialPort.SelectedItem = str;
+                    haveSel = true;
+                }
+            }
+            if (!haveSel)
+            {
+                MainWindow._this.ComboBoxSerialPort.SelectedIndex = 0;
+            }
+            // The button shows "关闭" (close) while a port is open; if it still does but the port is
+            // closed, e.g. the device was unplugged, SerialPortStop(true) is called.
+            if(!serialPortBase.sp.IsOpen && MainWindow._this.ButtonOpenSerialPort.Content.Equals("关闭"))
+            {
+                MainWindow._this.SerialPortStop(true);
+            }
+        }
+
+        public bool Start(string ComName, int BaudRate)
+        {
+            return serialPortBase.Start(ComName, BaudRate);
+        }
+
+        public void Stop()
+        {
+            serialPortBase.Stop();
+        }
+    }
+}
