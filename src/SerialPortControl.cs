@@ -35,10 +35,10 @@ namespace NORBEFEN
                 MainWindow._this.ComboBoxSerialPort.SelectedIndex = 0;
             }
             // The button shows "关闭" (close) while a port is open; if it still does but the port is
-            // closed, e.g. the device was unplugged, SerialPortStop(true) is called.
+            // closed, e.g. the device was unplugged, SerialPortStop(false) stops the port as well.
             if(!serialPortBase.sp.IsOpen && MainWindow._this.ButtonOpenSerialPort.Content.Equals("关闭"))
             {
-                MainWindow._this.SerialPortStop(true);
+                MainWindow._this.SerialPortStop(false);
             }
         }
 

@@ -88,6 +88,10 @@ namespace NORBEFEN
             {
                 m_Listen = false;
                 AnalysisControl.Stop();
+                if (m_Socket != null)
+                {
+                    m_Socket.Close();
+                }
                 if (m_ListenThread != null)
                 {
                     m_ListenThread.Abort();

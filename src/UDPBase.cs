@@ -35,7 +35,6 @@ namespace NORBEFEN
         {
             try
             {
-                m_Server.Bind(m_HostPoint);
                 m_Server.SendTo(Encoding.UTF8.GetBytes(STOP_SIG), m_ClientPoint);
             }
             catch (Exception e)
