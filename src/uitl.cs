@@ -29,9 +29,9 @@ namespace NORBEFEN
 
                 //将数据还原为图片
                 //MemoryStream类 用于实现存储于内存中的流字节。使用字节数组中的数据显式地初始化 MemoryStream
+                // GDI+ reads the stream for as long as the bitmap lives, so it is left open.
                 MemoryStream ms = new MemoryStream(date);
                 bitmap = new Bitmap(ms);
-                ms.Close();
             }
             catch
             {
@@ -56,10 +56,10 @@ namespace NORBEFEN
         }
 
         /// <summary>
-        /// Lists serial ports through WMI as devices whose name contains "(COM"; any failure
-        /// retries after 100 ms, with no limit.
+        /// Lists serial ports through WMI as devices whose name contains "(COM"; a failure
+        /// retries after 100 ms, up to retries times, then returns what was found.
         /// </summary>
-        public static List<SerialPortModel> MulGetCOM()
+        public static List<SerialPortModel> MulGetCOM(int retries = 10)
         {
             List<SerialPortModel> com = new List<SerialPortModel>();
 
@@ -80,21 +80,24 @@ namespace NORBEFEN
             }
             catch
             {
-                Thread.Sleep(100);
-                com = MulGetCOM();
+                if (retries > 0)
+                {
+                    Thread.Sleep(100);
+                    com = MulGetCOM(retries - 1);
+                }
             }
 
             return com;
         }
 
         /// <summary>
-        /// Splits at the first '(' and the first ')'; e.g. "USB Serial Device (COM3)" gives name
+        /// Splits at the last '(' and the last ')'; e.g. "USB Serial Device (COM3)" gives name
         /// "USB Serial Device " with its trailing space, and comName "COM3".
         /// </summary>
         private static SerialPortModel proceStrForSerialPort(string str)
         {
-            SerialPortModel serialPortModel = new SerialPortModel(str.Substring(0,str.IndexOf('(')),
-                str.Substring(str.IndexOf('(') + 1, str.IndexOf(')') - str.IndexOf('(') - 1));
+            SerialPortModel serialPortModel = new SerialPortModel(str.Substring(0,str.LastIndexOf('(')),
+                str.Substring(str.LastIndexOf('(') + 1, str.LastIndexOf(')') - str.LastIndexOf('(') - 1));
             return serialPortModel;
         }
 
