@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -13,6 +14,7 @@ namespace NORBEFEN
         /// </summary>
         byte[] m_Buffer = new byte[5*1024*1024];
         Socket m_Socket;
+        List<Socket> m_Clients = new List<Socket>();
         bool m_Listen = false;
         public static string ErrorMessage = "";
         private Thread m_ListenThread;
@@ -92,11 +94,18 @@ namespace NORBEFEN
                 {
                     m_Socket.Close();
                 }
+                // Closing the accepted clients ends their Recv threads and frees the port.
+                lock (m_Clients)
+                {
+                    m_Clients.ForEach(client => client.Close());
+                    m_Clients.Clear();
+                }
+                // Told before the abort, which may end this very thread, and on the UI thread.
+                MainWindow._this.Dispatcher.BeginInvoke(new Action(() => MainWindow._this.TCPStop(true)));
                 if (m_ListenThread != null)
                 {
                     m_ListenThread.Abort();
                 }
-                MainWindow._this.TCPStop(true);
             }
             catch
             {
@@ -115,6 +124,10 @@ namespace NORBEFEN
                 try
                 {
                     Socket accept = m_Socket.Accept();//这里的socket只是另一个实体
+                    lock (m_Clients)
+                    {
+                        m_Clients.Add(accept);
+                    }
                     Thread thread = new Thread(new ParameterizedThreadStart(Recv));
                     thread.IsBackground = true;
                     thread.Start(accept);
@@ -135,22 +148,25 @@ namespace NORBEFEN
         public void Recv(object socketclientpara)//因为上面是 ParameterizedThreadStart ,所以这个里面的参数是objec类型。
         {
             Socket socketClient = socketclientpara as Socket;
+            // Each client thread has its own buffer, so concurrent clients do not overwrite each
+            // other's data.
+            byte[] buffer = new byte[m_Buffer.Length];
             while(m_Listen)
             {
-                Array.Clear(m_Buffer, 0, m_Buffer.Length);
+                Array.Clear(buffer, 0, buffer.Length);
                 try
                 {
                     //socketClient不受m_Socket的影响是因为生成了一个新的socket
-                    int cnt = socketClient.Receive(m_Buffer);
+                    int cnt = socketClient.Receive(buffer);
                     if (cnt == 0)//客户端断开连接时，我们会受到一个空的数据
                     {
                         socketClient.Close();
                         break;
                     }
                     // The data is copied into a new array, so AddData gets a block that the next
-                    // Receive into the shared buffer cannot overwrite.
+                    // Receive into this thread's buffer cannot overwrite.
                     byte[] date = new byte[cnt];
-                    Buffer.BlockCopy(m_Buffer, 0, date, 0, cnt);
+                    Buffer.BlockCopy(buffer, 0, date, 0, cnt);
                     AnalysisControl.AddData(date);
                 }
                 catch (Exception e)
@@ -162,6 +178,11 @@ namespace NORBEFEN
                     Stop();
                     break;
                 }
+            }
+            // In client mode the server closing the connection ends the session.
+            if (m_Listen && socketClient == m_Socket)
+            {
+                Stop();
             }
         }
     }
