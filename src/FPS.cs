@@ -112,6 +112,8 @@ namespace NORBEFEN
                 MainWindow._this.TextBlockVertical.Text = bitmap.Height.ToString();
                 MainWindow._this.TextBlockFrameSize.Text = len.ToString();
                 BitmapSource imageBytes = uitl.ToBitmapSource(bitmap);
+                // The pixels are copied into imageBytes, so the bitmap is no longer needed.
+                bitmap.Dispose();
                 // Save errors are swallowed, so the frame is still shown.
                 try
                 {
@@ -119,7 +121,7 @@ namespace NORBEFEN
                     {
                         // The file name has millisecond resolution, and FileMode.Create replaces
                         // an existing file with the same name.
-                        using (FileStream fileStream = new FileStream(m_SaveImagePath + "\\" + DateTime.Now.ToString("yyyyMMddhhmmssfff") + ".jpg", FileMode.Create))
+                        using (FileStream fileStream = new FileStream(m_SaveImagePath + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".jpg", FileMode.Create))
                         {
                             JpegBitmapEncoder jpegBitmapEncoder = new JpegBitmapEncoder();
                             jpegBitmapEncoder.Frames.Add(BitmapFrame.Create(imageBytes));

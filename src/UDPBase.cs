@@ -45,9 +45,9 @@ namespace NORBEFEN
 
         public static UDPBase Init(RecvEvent.RecvHandler recvHandler, string HostIP, int HostPort, string ClientIP, int ClientPort)
         {
+            UDPBase uDP = new UDPBase();
             try
             {
-                UDPBase uDP = new UDPBase();
                 uDP.m_RecvEvent = new RecvEvent(recvHandler);
                 uDP.m_Server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 uDP.m_HostPoint = new IPEndPoint(IPAddress.Parse(HostIP), HostPort);
@@ -61,6 +61,10 @@ namespace NORBEFEN
             catch (Exception e)
             {
                 ErrorMessage = e.Message;
+                if (uDP.m_Server != null)
+                {
+                    uDP.m_Server.Close();
+                }
                 return null;
             }
         }
@@ -106,7 +110,18 @@ namespace NORBEFEN
             while (m_Listen)
             {
                 EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
-                int cnt=m_Server.ReceiveFrom(m_Buffer, ref endPoint);
+                int cnt;
+                // A reset from an unreachable client port, or a datagram larger than the buffer,
+                // throws here; it is recorded and the loop goes on listening.
+                try
+                {
+                    cnt = m_Server.ReceiveFrom(m_Buffer, ref endPoint);
+                }
+                catch (SocketException e)
+                {
+                    ErrorMessage = e.Message;
+                    continue;
+                }
                 if (cnt == 0)
                 {
                     continue;

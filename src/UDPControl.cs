@@ -109,7 +109,7 @@ namespace NORBEFEN
                     {
                         System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(
                                 new System.Drawing.Rectangle(0, 0, bitmap.Width,
-                                    bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly,
+                                    bitmap.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly,
                                 System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
 
                         byte[] data = m_ImageData.ToArray();
@@ -147,7 +147,9 @@ namespace NORBEFEN
 
                         if (complete)
                         {
-                            FPS.UpImage(bitmap, data.Length);
+                            // A copy, since UpImage disposes what it is given and this bitmap is
+                            // reused for the next frame.
+                            FPS.UpImage((Bitmap)bitmap.Clone(), data.Length);
                         }
 
                     }

@@ -119,7 +119,7 @@ namespace NORBEFEN
             Process process = new Process();
             //开始设置调用路径和参数
             ProcessStartInfo info = new ProcessStartInfo(upApPath+ "updata.exe");
-            info.Arguments ="\"" + Environment.CurrentDirectory + "\" \"" + AppName + "\" \"" + VersionNum + "\"";
+            info.Arguments ="\"" + AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\') + "\" \"" + AppName + "\" \"" + VersionNum + "\"";
 
             process.StartInfo = info;
             //现在开启程序

@@ -66,8 +66,13 @@ namespace NORBEFEN.Analysis
 						// frame start.
 						m_ImageData.RemoveRange(0, indexEnd);
 					}
-					FPS.UpImage(uitl.ByteToBitmap(refData), refData.Length);
-					FPS.UpAdd();
+					// An end marker with no start before it, as when the stream is joined
+					// mid-frame, yields no frame to show.
+					if (refData.Length > 0)
+					{
+						FPS.UpImage(uitl.ByteToBitmap(refData), refData.Length);
+						FPS.UpAdd();
+					}
 				}
 			}
 		}
