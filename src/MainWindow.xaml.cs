@@ -1,21 +1,10 @@
 namespace NORBEFEN
 {
 	using System;
-	using System.Diagnostics;
-	using System.ComponentModel;
-	using System.Runtime.CompilerServices;
-	using System.CodeDom.Compiler;
-	using System.Windows.Resources;
-	using System.Windows.Media.Animation;
-	using System.Windows.Controls.Primitives;
-	using System.Windows.Media.TextFormatting;
-	using System.Windows.Markup;
 	using System.Windows.Controls;
-	using System.Windows.Ink;
 	using System.Text.RegularExpressions;
 	using System.Windows.Interop;
 	using System.Windows.Media;
-	using System.Collections.Generic;
 	using System.Windows;
 	using System.Threading;
 
@@ -320,17 +309,15 @@ namespace NORBEFEN
 
 		private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
 		{
-			// WM_DEVICECHANGE; both arrival (32768) and removal (32772) rescan the serial port
-			// list.
-			if (msg == 537)
+			// Both arrival and removal rescan the serial port list.
+			if (msg == WM_DEVICECHANGE)
 			{
-				int parma = wparam.ToInt32();
-				switch (parma)
+				switch (wparam.ToInt32())
 				{
-					case 32768:
+					case DBT_DEVICEARRIVAL:
 						this.sp.searchAvailableSerialPort();
 						break;
-					case 32772:
+					case DBT_DEVICEREMOVECOMPLETE:
 						this.sp.searchAvailableSerialPort();
 						break;
 				}
@@ -340,9 +327,7 @@ namespace NORBEFEN
 
 		private void CheckBoxSaveImage_Click(object sender, RoutedEventArgs e)
 		{
-			bool? isChecked = this.CheckBoxSaveImage.IsChecked;
-			bool flag = isChecked.GetValueOrDefault() == true;
-			if (flag & (isChecked != null))
+			if (this.CheckBoxSaveImage.IsChecked == true)
 			{
 				System.Windows.Forms.FolderBrowserDialog folder = new System.Windows.Forms.FolderBrowserDialog();
 				folder.Description = "请选择保存路径";
@@ -356,7 +341,7 @@ namespace NORBEFEN
 					// Cancelling the dialog unchecks the box; an empty path is written whenever
 					// saving is off.
 					FPS.m_SaveImagePath = "";
-					this.CheckBoxSaveImage.IsChecked = new bool?(false);
+					this.CheckBoxSaveImage.IsChecked = false;
 				}
 			}
 			else
