@@ -54,7 +54,7 @@ namespace NORBEFEN
                 rxSpeed = m_RxSpeed;
                 m_RxSpeed = 0;
             }
-            MainWindow._this.TextBlockRxSpeed.Text = uitl.ByteToUnit(rxSpeed) + "/s";
+            MainWindow._this.TextBlockRxSpeed.Text = Util.ByteToUnit(rxSpeed) + "/s";
         }
 
         public static void ResetRx()
@@ -111,7 +111,7 @@ namespace NORBEFEN
                 MainWindow._this.TextBlockHorizontal.Text = bitmap.Width.ToString();
                 MainWindow._this.TextBlockVertical.Text = bitmap.Height.ToString();
                 MainWindow._this.TextBlockFrameSize.Text = len.ToString();
-                BitmapSource imageBytes = uitl.ToBitmapSource(bitmap);
+                BitmapSource imageBytes = Util.ToBitmapSource(bitmap);
                 // The pixels are copied into imageBytes, so the bitmap is no longer needed.
                 bitmap.Dispose();
                 // Save errors are swallowed, so the frame is still shown.

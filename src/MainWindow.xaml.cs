@@ -82,7 +82,7 @@ namespace NORBEFEN
 			this.ComboBoxBaudRate.SelectedIndex = 2;
 			// Items are SerialPortModel objects, listed by their showName.
 			this.ComboBoxSerialPort.DisplayMemberPath = "showName";
-			this.TextBoxTCPIP.Text = uitl.GetIPAddress();
+			this.TextBoxTCPIP.Text = Util.GetIPAddress();
 		}
 
 		private void Window_Closed(object sender, EventArgs e)

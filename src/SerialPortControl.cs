@@ -18,7 +18,7 @@ namespace NORBEFEN
             {
                 index = MainWindow._this.ComboBoxSerialPort.SelectedItem as SerialPortModel;
             }
-            var ArrayPort = uitl.MulGetCOM();
+            var ArrayPort = Util.MulGetCOM();
             MainWindow._this.ComboBoxSerialPort.Items.Clear();
             bool haveSel = false;
             foreach (var str in ArrayPort)

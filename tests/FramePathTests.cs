@@ -10,7 +10,7 @@ namespace NORBEFEN.Tests
 {
     /// <summary>
     /// The JPEG frame path that serial and TCP share: AnalysisControl's thread hands its buffer
-    /// to AJPG.SearchData, then the frame it returns to uitl.ByteToBitmap.
+    /// to AJPG.SearchData, then the frame it returns to Util.ByteToBitmap.
     /// </summary>
     public class FramePathTests
     {
@@ -35,7 +35,7 @@ namespace NORBEFEN.Tests
 
             Assert.Equal(prefix.Length + frame.Length, indexEnd);
             Assert.Equal(frame, refData);
-            Bitmap bitmap = uitl.ByteToBitmap(refData);
+            Bitmap bitmap = Util.ByteToBitmap(refData);
             Assert.Equal(8, bitmap.Width);
             Assert.Equal(4, bitmap.Height);
         }
@@ -57,18 +57,18 @@ namespace NORBEFEN.Tests
         [Fact]
         public void ByteToUnitGivesTheReceiveSpeedText()
         {
-            Assert.Equal("1024 B", uitl.ByteToUnit(1024));
-            Assert.Equal("1.5 KB", uitl.ByteToUnit(1536));
-            Assert.Equal("2 KB", uitl.ByteToUnit(2048));
+            Assert.Equal("1024 B", Util.ByteToUnit(1024));
+            Assert.Equal("1.5 KB", Util.ByteToUnit(1536));
+            Assert.Equal("2 KB", Util.ByteToUnit(2048));
         }
 
         [Fact]
         public void IsIPTakesOnlyAnOrdinaryIPv4HostAddress()
         {
-            Assert.True(uitl.IsIP("192.168.3.20"));
-            Assert.False(uitl.IsIP("192.168.3.1"));
-            Assert.False(uitl.IsIP("192.168.255.20"));
-            Assert.False(uitl.IsIP("fe80::1"));
+            Assert.True(Util.IsIP("192.168.3.20"));
+            Assert.False(Util.IsIP("192.168.3.1"));
+            Assert.False(Util.IsIP("192.168.255.20"));
+            Assert.False(Util.IsIP("fe80::1"));
         }
     }
 }

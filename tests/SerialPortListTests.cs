@@ -8,7 +8,7 @@ namespace NORBEFEN.Tests
 {
     /// <summary>
     /// The serial port list that SerialPortControl.searchAvailableSerialPort fills from
-    /// uitl.MulGetCOM.
+    /// Util.MulGetCOM.
     /// </summary>
     public class SerialPortListTests
     {
@@ -16,14 +16,14 @@ namespace NORBEFEN.Tests
         public void MulGetCOMReturnsWhenTheQueryKeepsFailing()
         {
             // Mono's System.Management throws for every query.
-            Task<List<SerialPortModel>> list = Task.Run(() => uitl.MulGetCOM());
+            Task<List<SerialPortModel>> list = Task.Run(() => Util.MulGetCOM());
             Assert.True(list.Wait(10000));
         }
 
         [Fact]
         public void ThePortNameIsTakenFromTheLastParentheses()
         {
-            MethodInfo parse = typeof(uitl).GetMethod("proceStrForSerialPort", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo parse = typeof(Util).GetMethod("proceStrForSerialPort", BindingFlags.NonPublic | BindingFlags.Static);
             SerialPortModel model = (SerialPortModel)parse.Invoke(null, new object[] { "USB-SERIAL (CH340) (COM3)" });
             Assert.Equal("COM3", model.comName);
             Assert.Equal("USB-SERIAL (CH340) ", model.name);

@@ -70,7 +70,7 @@ namespace NORBEFEN.Analysis
 					// mid-frame, yields no frame to show.
 					if (refData.Length > 0)
 					{
-						FPS.UpImage(uitl.ByteToBitmap(refData), refData.Length);
+						FPS.UpImage(Util.ByteToBitmap(refData), refData.Length);
 						FPS.UpAdd();
 					}
 				}

@@ -17,7 +17,7 @@ using System.Management;
 
 namespace NORBEFEN
 {
-    public static class uitl
+    public static class Util
     {
         /// <summary>将字节数组类型的数据还原为图片
         /// </summary>
