@@ -12,7 +12,7 @@ namespace NORBEFEN
     /// </summary>
     public static class FPS
     {
-        public static DateTime m_TimeRecode = DateTime.Now;
+        public static DateTime m_TimeRecord = DateTime.Now;
         public static int m_count = 0;
         public static long m_Rx = 0;
 
@@ -28,7 +28,7 @@ namespace NORBEFEN
 
         public static void Reset()
         {
-            m_TimeRecode = DateTime.Now;
+            m_TimeRecord = DateTime.Now;
             m_count = 0;
 
             // Stopping the previous timer leaves only one tick zeroing m_RxSpeed, so each
@@ -73,7 +73,7 @@ namespace NORBEFEN
             if (m_count == 10)
             {
                 DateTime curTime = DateTime.Now;
-                TimeSpan elapseTime = curTime.Subtract(m_TimeRecode);
+                TimeSpan elapseTime = curTime.Subtract(m_TimeRecord);
 
                 //每秒多少帧=图像数量/所提时间
                 double fps = m_count / elapseTime.TotalMilliseconds * 1000;
@@ -84,7 +84,7 @@ namespace NORBEFEN
                 }));
 
                 m_count = 0;
-                m_TimeRecode = DateTime.Now;
+                m_TimeRecord = DateTime.Now;
             }
 
             m_count++;

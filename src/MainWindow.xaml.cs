@@ -40,10 +40,10 @@ namespace NORBEFEN
 			{
 				return;
 			}
-			bool isUpdata = UpgradeHelper.GetVersion();
+			bool isUpdate = UpgradeHelper.GetVersion();
 			Application.Current.Dispatcher.BeginInvoke(new Action(delegate ()
 			{
-				if (isUpdata && MessageBox.Show("发现新版本：" + UpgradeHelper.NewVersion + "\r\n\r\n升级内容：" + UpgradeHelper.NewVersionInfo, "更新：", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+				if (isUpdate && MessageBox.Show("发现新版本：" + UpgradeHelper.NewVersion + "\r\n\r\n升级内容：" + UpgradeHelper.NewVersionInfo, "更新：", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
 				{
 					UpgradeHelper.OpenUpdate();
 				}

@@ -13,20 +13,20 @@ namespace NORBEFEN
         /// </summary>
         public void searchAvailableSerialPort()
         {
-            SerialPortModel index = null;
+            SerialPortModel selected = null;
             if(MainWindow._this.ComboBoxSerialPort.SelectedItem!=null)
             {
-                index = MainWindow._this.ComboBoxSerialPort.SelectedItem as SerialPortModel;
+                selected = MainWindow._this.ComboBoxSerialPort.SelectedItem as SerialPortModel;
             }
             var ArrayPort = Util.MulGetCOM();
             MainWindow._this.ComboBoxSerialPort.Items.Clear();
             bool haveSel = false;
-            foreach (var str in ArrayPort)
+            foreach (var port in ArrayPort)
             {
-                MainWindow._this.ComboBoxSerialPort.Items.Add(str);
-                if(index!=null && str.showName.Equals(index.showName))
+                MainWindow._this.ComboBoxSerialPort.Items.Add(port);
+                if(selected!=null && port.showName.Equals(selected.showName))
                 {
-                    MainWindow._this.ComboBoxSerialPort.SelectedItem = str;
+                    MainWindow._this.ComboBoxSerialPort.SelectedItem = port;
                     haveSel = true;
                 }
             }

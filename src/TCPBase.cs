@@ -165,9 +165,9 @@ namespace NORBEFEN
                     }
                     // The data is copied into a new array, so AddData gets a block that the next
                     // Receive into this thread's buffer cannot overwrite.
-                    byte[] date = new byte[cnt];
-                    Buffer.BlockCopy(buffer, 0, date, 0, cnt);
-                    AnalysisControl.AddData(date);
+                    byte[] data = new byte[cnt];
+                    Buffer.BlockCopy(buffer, 0, data, 0, cnt);
+                    AnalysisControl.AddData(data);
                 }
                 catch (Exception e)
                 {

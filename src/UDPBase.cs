@@ -127,9 +127,9 @@ namespace NORBEFEN
                     continue;
                 }
 
-                byte[] date = new byte[cnt];
-                Buffer.BlockCopy(m_Buffer, 0, date, 0, cnt);
-                m_RecvEvent.Recv(date);
+                byte[] data = new byte[cnt];
+                Buffer.BlockCopy(m_Buffer, 0, data, 0, cnt);
+                m_RecvEvent.Recv(data);
 
             }
         }

@@ -98,7 +98,7 @@ namespace NORBEFEN
                     bitmap = newBitmap;
 
                     // The FPS window restarts at the first valid header.
-                    FPS.m_TimeRecode=DateTime.Now;
+                    FPS.m_TimeRecord=DateTime.Now;
                 }
                 // A header closes the previous frame only once as many packets have arrived as the
                 // image has rows, counting the header itself as the first.

@@ -77,24 +77,24 @@ namespace NORBEFEN
             // lets the info span several lines.
             Regex regex = new Regex(@"##version##(.*?)##\s+##info##(.*?)##\s+##url##\s+(.*?)\s+##urlend##", RegexOptions.Singleline);
             //匹配结果
-            MatchCollection macheddate = regex.Matches(info);
-            int updataIndex = -1;
+            MatchCollection matches = regex.Matches(info);
+            int updateIndex = -1;
             // Versions are compared as numbers with the dots removed; e.g. "1.1" is 11, so "1.2"
             // (12) and "2.0" (20) count as newer. Only the highest newer entry is left in
             // NewVersion and NewVersionInfo.
             long.TryParse(VersionNum.Replace(".",""),out long maxVersion);
             //分析所得
-            for (int i = 0; i < macheddate.Count; i++)
+            for (int i = 0; i < matches.Count; i++)
             {
-                if (long.TryParse(macheddate[i].Groups[1].Value.Replace(".", ""), out long netVersion) && maxVersion < netVersion)
+                if (long.TryParse(matches[i].Groups[1].Value.Replace(".", ""), out long netVersion) && maxVersion < netVersion)
                 {
                     maxVersion = netVersion;
-                    updataIndex = i;
-                    NewVersionInfo = macheddate[i].Groups[2].Value;
-                    NewVersion = macheddate[i].Groups[1].Value;
+                    updateIndex = i;
+                    NewVersionInfo = matches[i].Groups[2].Value;
+                    NewVersion = matches[i].Groups[1].Value;
                 }
             }
-            return updataIndex != -1;
+            return updateIndex != -1;
         }
 
         public static void OpenUpdate()

@@ -21,7 +21,7 @@ namespace NORBEFEN
     {
         /// <summary>将字节数组类型的数据还原为图片
         /// </summary>
-        public static Bitmap ByteToBitmap(byte[] date)
+        public static Bitmap ByteToBitmap(byte[] data)
         {
             Bitmap bitmap;
             try
@@ -30,7 +30,7 @@ namespace NORBEFEN
                 //将数据还原为图片
                 //MemoryStream类 用于实现存储于内存中的流字节。使用字节数组中的数据显式地初始化 MemoryStream
                 // GDI+ reads the stream for as long as the bitmap lives, so it is left open.
-                MemoryStream ms = new MemoryStream(date);
+                MemoryStream ms = new MemoryStream(data);
                 bitmap = new Bitmap(ms);
             }
             catch
